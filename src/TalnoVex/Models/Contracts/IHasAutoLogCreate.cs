@@ -1,0 +1,6 @@
+namespace TalnoVex.Models.Contracts;
+
+public interface IHasAutoLogCreateInfo
+{
+    AutoLogInfo CreateInfo { get; set; }
+}

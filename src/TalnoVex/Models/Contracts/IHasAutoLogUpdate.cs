@@ -1,0 +1,6 @@
+namespace TalnoVex.Models.Contracts;
+
+public interface IHasAutoLogUpdateInfo
+{
+    AutoLogInfo UpdateInfo { get; set; }
+}

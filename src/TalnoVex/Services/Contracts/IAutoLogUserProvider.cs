@@ -1,0 +1,8 @@
+using TalnoVex.Models;
+
+namespace TalnoVex.Services.Contracts;
+
+public interface IAutoLogUserProvider
+{
+    AutoLogUserInfo? GetUserInfo();
+}
