@@ -1,0 +1,5 @@
+namespace TalnoVex.Models.Contracts;
+
+public interface IHasAutoLog
+{
+}
