@@ -20,27 +20,27 @@ public static class AutoLogModelsConfiguration
 
             if (typeof(IHasAutoLogCreateInfo).IsAssignableFrom(entity.ClrType))
             {
-                builder.Entity(entity.ClrType, entity =>
+                builder.Entity(entity.ClrType, entityTypeBuilder =>
                 {
-                    entity.OwnsOne(typeof(AutoLogInfo), "CreateInfo", ownedNavigationBuilder =>
+                    entityTypeBuilder.OwnsOne(typeof(AutoLogInfo), "CreateInfo", ownedNavigationBuilder =>
                     {
                         ownedNavigationBuilder.Navigation("RequestInfo").IsRequired();
                         ownedNavigationBuilder.Navigation("UserInfo").IsRequired();
                     });
-                    entity.Navigation("CreateInfo").IsRequired();
+                    entityTypeBuilder.Navigation("CreateInfo").IsRequired();
                 });
             }
 
             if (typeof(IHasAutoLogUpdateInfo).IsAssignableFrom(entity.ClrType))
             {
-                builder.Entity(entity.ClrType, entity =>
+                builder.Entity(entity.ClrType, entityTypeBuilder =>
                 {
-                    entity.OwnsOne(typeof(AutoLogInfo), "UpdateInfo", ownedNavigationBuilder =>
+                    entityTypeBuilder.OwnsOne(typeof(AutoLogInfo), "UpdateInfo", ownedNavigationBuilder =>
                     {
                         ownedNavigationBuilder.Navigation("RequestInfo").IsRequired();
                         ownedNavigationBuilder.Navigation("UserInfo").IsRequired();
                     });
-                    entity.Navigation("UpdateInfo").IsRequired();
+                    entityTypeBuilder.Navigation("UpdateInfo").IsRequired();
                 });
             }
         }
@@ -62,9 +62,9 @@ class AutoLogConfiguration : IEntityTypeConfiguration<AutoLogItem>
 
         builder.Navigation(a => a.UserInfo).IsRequired();
 
-        builder.OwnsOne(a => a.RequestInfo, ui =>
+        builder.OwnsOne(a => a.RequestInfo, ri =>
         {
-            ui.Property(u => u.IpAddress).HasColumnName(nameof(AutoLogRequestInfo.IpAddress));
+            ri.Property(r => r.IpAddress).HasColumnName(nameof(AutoLogRequestInfo.IpAddress));
         });
 
         builder.Navigation(a => a.RequestInfo).IsRequired();
